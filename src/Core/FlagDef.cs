@@ -6,4 +6,4 @@ public sealed record FlagDef(StreamId Stream, int Index, int Bit, string Label, 
 /// <summary>
 /// Groups flag definitions under one title, and the array keeps their given order.
 /// </summary>
-public sealed record FlagGroup(string Title, FlagDef[] Flags);
+public sealed record FlagGroup(string Title, params FlagDef[] Flags);
