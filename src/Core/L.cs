@@ -11,8 +11,11 @@ public static class L
     private static readonly CultureInfo Hungarian = CultureInfo.GetCultureInfo("hu-HU");
     private static readonly CultureInfo EnglishCulture = CultureInfo.GetCultureInfo("en-US");
 
-    /// <summary>Angol felület; indításkor állítja be a program (a váltáshoz újraindítás kell).</summary>
-    public static bool English { get; set; } = true;
+    /// <summary>
+    /// Angol felület; indításkor az AppSettings.Language alapján állítja be a program (a váltáshoz
+    /// újraindítás kell). Addig a kulcsok, vagyis a magyar szövegek érvényesek.
+    /// </summary>
+    public static bool English { get; set; }
 
     /// <summary>A számok és dátumok kultúrája: magyarul tizedesvessző, angolul tizedespont.</summary>
     public static CultureInfo Culture => English ? EnglishCulture : Hungarian;
