@@ -13,6 +13,7 @@ using System.Windows.Media.Imaging;
 using BelbeVio.Core;
 using BelbeVio.Pages;
 using BelbeVio.State;
+using LicenseManager = BelbeVio.Core.LicenseManager;
 
 namespace BelbeVio
 {
@@ -232,7 +233,7 @@ namespace BelbeVio
                 // on its own.
                 check("KOEO cannot pass with running engine", S.Drive.Index == 0);
                 // End-to-end lock check through a real output control:
-                connected = await S.StartControlAsync("audit", Mode4.Frame("F4 64 04 08 08 00 00 00 00 00 00 00 00 00 00 00 00 00"), forever: true);
+                connected = await S.StartControlAsync("audit", Mode4.Frame("F4 64 04 08 08 00 00 00 00 00 00 00 00 00 00 00 00 00"), restartAfter: true, monitorActive: true);
                 check("actuator request blocked while recording", !connected);
                 Navigate("dump"); await Task.Delay(150);
                 bool dumpClicked = ClickButton(L.T("Kiolvasás indítása"));

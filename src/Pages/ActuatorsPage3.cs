@@ -47,7 +47,7 @@ public sealed class EgrPage : TestPageBase
         Compose(
             new[] { Callout(L.T("Járó motornál, álló járművön teszteld. A vezérlés a „Normál üzem” gombig vagy az oldal elhagyásáig marad érvényben."), "Callout.Warn", "\uE7BA") },
             new[] { _dutyCard, _ventCard },
-            Value("1-51", Orange), Value("1-31", Cyan), Value("1-17", Violet));
+            new[] { Value("1-51", Orange), Value("1-31", Cyan), Value("1-17", Violet) });
 
         // This handler runs for every frame on the shared state. It only touches the LED while
         // this page is visible and the frame comes from PcmMain.
@@ -67,7 +67,7 @@ public sealed class EgrPage : TestPageBase
         // For example, a code of 26 becomes "1A".
         var req = Mode4.Frame("F4 64 04 00 00 00 00 01 ## 00 00 00 00 00 00 00 00 00",
             Mode4.EgrCode((int)_duty.Value).ToString("X2"));
-        if (!await PageBase.S.StartControlAsync(DutyKey, req, withRollcode: true, repeating: true)) return;
+        if (!await PageBase.S.StartControlAsync(DutyKey, req, restartAfter: true, monitorActive: true)) return;
         // While duty control runs, the vent card is disabled, so the two EGR controls are never
         // active together.
         Enable(_set, false); _duty.IsEnabled = false; Enable(_normal, true); _ventCard.IsEnabled = false;
@@ -85,7 +85,7 @@ public sealed class EgrPage : TestPageBase
         // and off without pressing Normal.
         PageBase.S.Scan.StopKeepAlive(VentKey);
         var req = Mode4.Frame(on ? "F4 64 04 02 02 00 00 00 00 00 00 00 00 00 00 00 00 00" : "F4 64 04 02 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
-        if (!await PageBase.S.StartControlAsync(VentKey, req, withRollcode: true, repeating: true)) return;
+        if (!await PageBase.S.StartControlAsync(VentKey, req, restartAfter: true, monitorActive: true)) return;
         // Only the opposite state's button stays enabled. The duty card is locked while venting is
         // controlled.
         Enable(_ventOn, !on); Enable(_ventOff, on); Enable(_ventNormal, true); _dutyCard.IsEnabled = false;
@@ -133,7 +133,7 @@ public sealed class WastegatePage : TestPageBase
                     _dutyText, Fluent.Also(_duty, s => s.Margin = new(0, 10, 0, 0)),
                     Fluent.Also(Row(_set, _normal), r => r.Margin = new(0, 16, 0, 0)))
             },
-            Value("1-18", Orange), Value("1-0", Cyan), Value("1-3", Violet));
+            new[] { Value("1-18", Orange), Value("1-0", Cyan), Value("1-3", Violet) });
     }
     public override string Subtitle => L.T("Turbó töltőnyomás-szabályzó szelep vezérlése");
 
@@ -142,7 +142,7 @@ public sealed class WastegatePage : TestPageBase
         if (!RequireConnection()) return;
         var req = Mode4.Frame("F4 64 04 00 00 00 00 08 ## 00 00 00 00 00 00 00 00 00",
             Mode4.WastegateCode((int)_duty.Value).ToString("X2"));
-        if (!await PageBase.S.StartControlAsync(Key, req, withRollcode: true, repeating: true)) return;
+        if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         Enable(_set, false); _duty.IsEnabled = false; Enable(_normal, true);
         PageBase.S.SetStatus(L.F($"Wastegate kitöltés beállítva: {(int)_duty.Value}%"), StatusKind.Good);
     }
@@ -176,8 +176,8 @@ public sealed class GlowPage : TestPageBase
 
     public GlowPage()
     {
-        _on = Btn(L.T("Izzítórelé BE"), "Btn.Primary", OnAsync, width: 140);
-        _off = Btn(L.T("Izzítórelé KI"), "Btn", OffAsync, width: 140); Enable(_off, false);
+        _on = Btn(L.T("Izzítórelé BE"), "Btn.Primary", OnAsync, minWidth: 140);
+        _off = Btn(L.T("Izzítórelé KI"), "Btn", OffAsync, minWidth: 140); Enable(_off, false);
         _timer = new TextBlock { Foreground = (System.Windows.Media.Brush)FindResource("B.Text3"), Margin = new(0, 10, 0, 0) };
         _tick.Tick += async (_, _) => await TickAsync();
 
@@ -188,7 +188,7 @@ public sealed class GlowPage : TestPageBase
                 Card(L.T("Izzítórelé"), L.T("A relé meghúzásakor az izzítógyertya-feszültségnek akkufeszültség közelébe kell emelkednie."),
                     Row(_on, _off), _bar, _timer)
             },
-            Value("1-23", Orange), Value("1-33", Cyan), Value("1-38", Violet));
+            new[] { Value("1-23", Orange), Value("1-33", Cyan), Value("1-38", Violet) });
     }
     public override string Subtitle => L.T("Izzítórelé és izzítógyertyák ellenőrzése");
 
@@ -212,7 +212,7 @@ public sealed class GlowPage : TestPageBase
             return;
         }
         var req = Mode4.Frame("F4 64 04 01 01 00 00 00 00 00 00 00 00 00 00 00 00 00");
-        if (!await PageBase.S.StartControlAsync(Key, req, withRollcode: false, repeating: true)) return;
+        if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         // The start time is taken only after the command was accepted, so the countdown measures
         // real on-time.
         _active = true; _onAt = DateTime.Now; _bar.Visibility = Visibility.Visible;
@@ -273,8 +273,8 @@ public sealed class ShutoffPage : TestPageBase
     readonly Button _on, _off;
     public ShutoffPage()
     {
-        _on = Btn(L.T("Szelep teszt indítása"), "Btn.Danger", OnAsync, width: 180);
-        _off = Btn(L.T("Normál üzem"), "Btn", OffAsync, width: 120); Enable(_off, false);
+        _on = Btn(L.T("Szelep teszt indítása"), "Btn.Danger", OnAsync, minWidth: 180);
+        _off = Btn(L.T("Normál üzem"), "Btn", OffAsync, minWidth: 120); Enable(_off, false);
         Compose(
             new[] { Callout(L.T("Ez a teszt a befecskendező szivattyú üzemanyag-elzáró (leállító) mágnesszelepét vezérli: járó motornál a motor LEÁLL. Csak álló járművön használd!"), "Callout.Bad", "\uE7BA") },
             new[]
@@ -282,7 +282,7 @@ public sealed class ShutoffPage : TestPageBase
                 Card(L.T("Motorleállító mágnesszelep"), L.T("Ha a motor a teszt hatására leáll, a szelep és a vezérlése működik."),
                     Row(_on, _off))
             },
-            Value("1-38", Orange), Value("1-2", Cyan));
+            new[] { Value("1-38", Orange), Value("1-2", Cyan) });
     }
     public override string Subtitle => L.T("Üzemanyag-elzáró szelep ellenőrzése");
 
@@ -293,7 +293,7 @@ public sealed class ShutoffPage : TestPageBase
         if (!Dialog.Confirm(L.T("Leállító szelep teszt"), L.T("Járó motornál a motor azonnal leáll. Biztosan folytatod?"),
             L.T("Teszt indítása"))) return;
         var req = Mode4.Frame("F4 64 04 04 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
-        if (!await PageBase.S.StartControlAsync(Key, req, withRollcode: false, repeating: true)) return;
+        if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         Enable(_on, false); Enable(_off, true);
         PageBase.S.SetStatus(L.T("Motorleállító szelep – teszt AKTÍV"), StatusKind.Warn);
     }
@@ -323,7 +323,7 @@ public sealed class LampsPage : TestPageBase
         Compose(
             new[] { Callout(L.T("Kapcsold be a lámpát, és ellenőrizd a műszerfalon, hogy kigyullad-e. Egyszerre egy lámpa vezérelhető."), "Callout.Info", "\uE946") },
             new[] { mil, sts },
-            Card(L.T("Mire jó?"), L.T("Ha a lámpa nem gyullad ki, az izzó, a vezeték vagy a PCM kimenete hibás. A 46-os (MIL) és 49-es (STS) hibakód is erre utal.")));
+            new[] { Card(L.T("Mire jó?"), L.T("Ha a lámpa nem gyullad ki, az izzó, a vezeték vagy a PCM kimenete hibás. A 46-os (MIL) és 49-es (STS) hibakód is erre utal.")) });
     }
     /// <summary>
     /// The page reads no live values, so it subscribes to no streams.
@@ -338,19 +338,19 @@ public sealed class LampsPage : TestPageBase
         on = Btn(L.T("Bekapcsolás"), "Btn.Primary", async () =>
         {
             if (!RequireConnection()) return;
-            if (!await PageBase.S.StartControlAsync(key, Mode4.Frame(onTpl), withRollcode: true, repeating: true)) return;
+            if (!await PageBase.S.StartControlAsync(key, Mode4.Frame(onTpl), restartAfter: true, monitorActive: true)) return;
             // After a successful start, every On button is disabled and only this lamp's Off stays
             // enabled. A second lamp cannot be started until this one is released.
             foreach (var l in _lamps) { Enable(l.On, false); Enable(l.Off, l.Key == key); }
             bulb.Foreground = (System.Windows.Media.Brush)FindResource("B.Warn");
             PageBase.S.SetStatus(title + " – BE", StatusKind.Warn);
-        }, width: 120);
+        }, minWidth: 120);
         off = Btn(L.T("Kikapcsolás"), "Btn", async () =>
         {
             await PageBase.S.StopControlAsync(key, Mode4.Frame(offTpl), Aldl.ReturnToNormal(244));
             // Resetting all lamps is correct here because at most one can be on.
             ResetUi(); PageBase.S.SetStatus(title + " – KI", StatusKind.Info);
-        }, width: 120);
+        }, minWidth: 120);
         Enable(off, false);
         _lamps.Add((key, on, off, bulb));
 
