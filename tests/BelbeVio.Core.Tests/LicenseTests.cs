@@ -30,10 +30,10 @@ public class LicenseTests
         int changed = 0;
         license.Changed += () => changed++;
         var other = Assert.Throws<InvalidDataException>(() => license.Activate(ForeignSigned(LicenseProtocol.HashMachine("other"))));
-        Assert.Contains("another computer", other.Message);
+        Assert.Contains("másik géphez", other.Message);
         Assert.Equal(other.Message, license.Error);
         var foreign = Assert.Throws<InvalidDataException>(() => license.Activate(ForeignSigned(license.MachineHash)));
-        Assert.Contains("signature", foreign.Message);
+        Assert.Contains("aláírása", foreign.Message);
         Assert.Equal(foreign.Message, license.Error);
         Assert.False(license.IsActivated);
         Assert.Null(license.Grant);
