@@ -32,7 +32,7 @@ public sealed class CsvLogger : IDisposable
         {
             var unit = p.Unit(metric);
             // Semicolons in names become commas so the columns stay aligned.
-            header.Append(';').Append(p.Name.Replace(';', ',')).Append(unit.Length > 0 ? " [" + unit + "]" : "");
+            header.Append(';').Append(L.T(p.Name).Replace(';', ',')).Append(unit.Length > 0 ? " [" + unit + "]" : "");
         }
         _w.WriteLine(header);
     }

@@ -209,7 +209,7 @@ namespace BelbeVio.Pages
             foreach (var g in new[] { PidGroup.Engine, PidGroup.Sensors, PidGroup.Injection, PidGroup.Transmission, PidGroup.Info })
             {
                 var rows = Pids.All.Where(p => p.Group == g)
-                    .Select(p => (p.Name, p.FormatValue(p.Compute(frames, metric)) + " " + p.Unit(metric)))
+                    .Select(p => (L.T(p.Name), p.FormatValue(p.Compute(frames, metric)) + " " + p.Unit(metric)))
                     .ToArray();
                 _detail.Children.Add(Card(Pids.GroupName(g), rows));
             }
