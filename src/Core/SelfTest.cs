@@ -22,13 +22,13 @@ public static class SelfTest
         // --- ALDL alapok ---
         aih("mód 0 keret", Aldl.Hex(Aldl.ReturnToNormal(0xF4)) == "F4 56 00 B6",
             Aldl.Hex(Aldl.ReturnToNormal(0xF4)));
-        aih("mód 1 üzenet 1", Aldl.DataRequest(0xF4, 0x01).AsSpan().SequenceEqual(lw("F4 56 01 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 9A")));
-        aih("mód 1 üzenet 2", Aldl.DataRequest(0xF4, 0x02).AsSpan().SequenceEqual(lw("F4 56 02 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 99")));
-        aih("mód 1 hibakód", Aldl.DataRequest(0xF4, 0x00).AsSpan().SequenceEqual(lw("F4 56 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 9B")));
-        aih("TCM mód 1", Aldl.DataRequest(0xF5, 0x00).AsSpan().SequenceEqual(lw("F5 56 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 9A")));
+        aih("mód 1 üzenet 1", Aldl.DataRequest(0xF4, 0x01).AsSpan().SequenceEqual(lw("F4 57 01 01 B3")));
+        aih("mód 1 üzenet 2", Aldl.DataRequest(0xF4, 0x02).AsSpan().SequenceEqual(lw("F4 57 01 02 B2")));
+        aih("mód 1 hibakód", Aldl.DataRequest(0xF4, 0x00).AsSpan().SequenceEqual(lw("F4 57 01 00 B4")));
+        aih("TCM mód 1", Aldl.DataRequest(0xF5, 0x00).AsSpan().SequenceEqual(lw("F5 57 01 00 B3")));
         aih("TCM mód 0", Aldl.ReturnToNormal(0xF5).AsSpan().SequenceEqual(lw("F5 56 00 B5")));
         aih("mód 10 törlés", Aldl.ClearCodes().AsSpan().SequenceEqual(lw("F4 56 0A AE")));
-        aih("mód 2 cím 0x1240", Aldl.MemoryRead(0x1240).AsSpan().SequenceEqual(lw("F4 56 02 12 40 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 68")));
+        aih("mód 2 cím 0x1240", Aldl.MemoryRead(0x1240).AsSpan().SequenceEqual(lw("F4 58 02 12 40 60")));
 
         // --- Módosított mód 4 minden sablonja: összehasonlítás a referenciával ---
         foreach (var f in typeof(Mode4).GetFields().Where(f => f.IsLiteral && f.FieldType == typeof(string)))
@@ -155,7 +155,7 @@ public static class SelfTest
     {
         var b = Convert.FromHexString(hex.Replace(" ", ""));
         byte s = 0;
-        foreach (byte x in b) s += x;
+        foreach (byte x in b.AsSpan(0, b.Length - 1)) s += x;
         b[^1] = (byte)((256 - s % 256) % 256);
         return b;
     }
