@@ -43,6 +43,7 @@ public class SerialPortTests
         {
             if (socat is { HasExited: false }) { socat.Kill(); socat.WaitForExit(2000); }
             socat?.Dispose();
+            File.Delete(path); // a killed socat leaves its link behind
         }
     }
 
