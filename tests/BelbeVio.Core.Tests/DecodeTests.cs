@@ -25,7 +25,7 @@ public class DecodeTests
     [Fact]
     public void Pids_decode_metric_and_imperial()
     {
-        var f = Main((38, 36), (3, 74), (21, 120), (1, 16), (35, 1), (49, 0xFF), (50, 0xFE));
+        var f = MainFrame((38, 36), (3, 74), (21, 120), (1, 16), (35, 1), (49, 0xFF), (50, 0xFE));
         f[StreamId.Tcm] = Frame(0xF5, 60, (44, 163), (16, 20));
         Assert.Equal(675, V("1-38", f));
         Assert.Equal(100.64, V("1-3", f)!.Value, 6);
@@ -40,7 +40,7 @@ public class DecodeTests
         Assert.Equal(20 / 0.14504, V("3-16", f)!.Value, 6);
         Assert.Equal(-2 * 0.088, V("1-50", f)!.Value, 6); // signed 16 bit
         // Byte 35 bit 0 selects the coolant table.
-        Assert.Equal(151.3, V("1-1", Main((1, 16))));
+        Assert.Equal(151.3, V("1-1", MainFrame((1, 16))));
     }
 
     [Fact]
@@ -60,11 +60,11 @@ public class DecodeTests
     public void Reference_bands_configured_converted_dropped_and_gated()
     {
         var opt = new ReferenceOptions();
-        var warm = Main((38, 36), (1, 16), (35, 1));
+        var warm = MainFrame((38, 36), (1, 16), (35, 1));
         Assert.Equal((80, 105), Band("1-1", warm, opt));
         Assert.Equal((176, 221), Band("1-1", warm, opt, metric: false));
         Assert.Null(ReferenceRanges.Get("1-1", warm, true, opt, activeTest: true));
-        Assert.Null(ReferenceRanges.Get("1-1", Main((38, 36), (1, 16), (35, 1)).Age(P), true, opt, false));
+        Assert.Null(ReferenceRanges.Get("1-1", MainFrame((38, 36), (1, 16), (35, 1)).Age(P), true, opt, false));
         opt.CoolantHigh = opt.CoolantLow;
         Assert.Null(ReferenceRanges.Get("1-1", warm, true, opt, false));
     }
@@ -73,10 +73,10 @@ public class DecodeTests
     public void Reference_tracking_band_is_floored_at_zero()
     {
         var opt = new ReferenceOptions { TimingTolerance = 2 };
-        var b = Band("1-48", Main((38, 36), (47, 10)), opt); // desired 1.0°
+        var b = Band("1-48", MainFrame((38, 36), (47, 10)), opt); // desired 1.0°
         Assert.Equal(0, b!.Value.Low);
         Assert.Equal(3, b.Value.High, 6);
-        Assert.Null(Band("1-48", Main((47, 10)), opt)); // engine not running
+        Assert.Null(Band("1-48", MainFrame((47, 10)), opt)); // engine not running
     }
 
     [Fact]
@@ -84,13 +84,13 @@ public class DecodeTests
     {
         var opt = new ReferenceOptions();
         // 1350 1/min (rpm blend 0.5), pedal 60 % (load blend 1), 16 km/h, BARO byte 250.
-        var f = Main((38, 72), (29, 154), (21, 20), (8, 250));
+        var f = MainFrame((38, 72), (29, 154), (21, 20), (8, 250));
         double baro = V("1-8", f)!.Value;
         Assert.Equal((10, 52.5), Round(Band("1-0", f, opt)));
         Assert.Equal(Round((10 + baro, 52.5 + baro)), Round(Band("1-3", f, opt)));
         Assert.Equal(Round((10 * 0.14504, 52.5 * 0.14504)), Round(Band("1-0", f, opt, metric: false)));
         // Standing still the blend is 0: the idle band.
-        Assert.Equal((0, 15), Band("1-0", Main((38, 72), (29, 154), (8, 250)), opt));
+        Assert.Equal((0, 15), Band("1-0", MainFrame((38, 72), (29, 154), (8, 250)), opt));
     }
 
     [Theory]
@@ -113,14 +113,14 @@ public class DecodeTests
     public void Drive_step_rules(string key, byte rpm, byte speed, byte pedal, bool warm, double previous, double trend, bool expected)
     {
         // rpm byte × 18.75, speed byte × 0.5 mph (40 → 32.2 km/h), pedal byte / 2.56 %; warm = 86 °C, else −39.5 °C.
-        var f = Main((38, rpm), (21, speed), (29, pedal), (1, warm ? (byte)16 : (byte)255), (35, 1));
+        var f = MainFrame((38, rpm), (21, speed), (29, pedal), (1, warm ? (byte)16 : (byte)255), (35, 1));
         Assert.Equal(expected, DriveSteps.Matches(key, f, double.IsNaN(previous) ? null : previous, trend));
     }
 
     [Fact]
     public void Drive_steps_never_match_a_stale_frame()
     {
-        var f = Main((38, 36), (1, 16), (35, 1)).Age(P);
+        var f = MainFrame((38, 36), (1, 16), (35, 1)).Age(P);
         Assert.All(DriveSteps.Create(), s => Assert.False(DriveSteps.Matches(s.Key, f, 0, 1)));
     }
 

@@ -17,7 +17,7 @@ public class RecordingTests
         try
         {
             var rec = new DriveRecording(root, false, new AppSettings());
-            var frames = Main((38, 36));
+            var frames = MainFrame((38, 36));
             frames[StreamId.Tcm] = Frame(0xF5, 60, (44, 163));
             frames.Age(StreamId.Tcm);
             rec.Frame(StreamId.PcmMain, frames);
@@ -57,7 +57,7 @@ public class RecordingTests
             string path;
             using (var log = new CsvLogger(dir, true))
             {
-                log.Write(Main((38, 37), (26, 100)));
+                log.Write(MainFrame((38, 37), (26, 100)));
                 path = log.Path;
                 Assert.Equal(1, log.Rows);
             }
@@ -80,7 +80,7 @@ public class RecordingTests
         var dir = TempDir();
         try
         {
-            var frames = Main((38, 36));
+            var frames = MainFrame((38, 36));
             frames[StreamId.Tcm] = Frame(0xF5, 60, (44, 163));
             var snap = Snapshot.From(frames);
             snap.Note = "teszt";

@@ -7,7 +7,7 @@ namespace BelbeVio.Core.Tests;
 internal static class TestFrames
 {
     /// <summary>A fresh PcmMain frame (60 data bytes) with the given (offset, value) pairs.</summary>
-    public static FrameSet Main(params (int At, byte V)[] bytes) => new() { [StreamId.PcmMain] = Frame(0xF4, 60, bytes) };
+    public static FrameSet MainFrame(params (int At, byte V)[] bytes) => new() { [StreamId.PcmMain] = Frame(0xF4, 60, bytes) };
 
     public static byte[] Frame(byte dev, int dataLength, params (int At, byte V)[] bytes)
     {
