@@ -103,9 +103,10 @@ public sealed class ArcGauge : FrameworkElement {
         double? v = p?.Value;
         if (v.HasValue && p != null && p.Max > p.Min) {
             double target = Math.Clamp((v.Value - p.Min) / (p.Max - p.Min), 0, 1);
-            // Each render closes 60% of the gap: 0 → 1 goes 0.6, 0.84, 0.936. Nothing here
-            // schedules another render, so it settles only as later changes redraw.
+            // Each render closes 60% of the gap: 0 → 1 goes 0.6, 0.84, 0.936. Until the gap is
+            // below 0.001 another render is queued, so it settles without a later change.
             _shown = double.IsNaN(_shown) ? target : _shown + (target - _shown) * .6;
+            if (Math.Abs(target - _shown) > .001) Dispatcher.InvokeAsync(InvalidateVisual, System.Windows.Threading.DispatcherPriority.Background);
             // Below 0.002 (0.48°) no fill is drawn, which avoids a round-capped stub. The pointer
             // is still drawn.
             if (_shown > .002) {

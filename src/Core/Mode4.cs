@@ -25,7 +25,7 @@ public static class Mode4
     /// </summary>
     public const string InjectorOff = "F4 64 04 00 00 00 00 00 00 09 00 00 0# 00 00 00 00 00";
     /// <summary>
-    /// TdcPage sends this before return-to-normal when learning is stopped by hand.
+    /// TdcPage sends this before return-to-normal when learning stops, by hand or after 30 s.
     /// </summary>
     public const string IdleRelease = "F4 64 04 00 00 00 00 00 00 01 00 00 00 00 00 00 00 00";
     public const string WastegateNormal = "F4 64 04 00 00 00 00 08 00 00 00 00 00 00 00 00 00 00";

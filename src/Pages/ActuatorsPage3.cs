@@ -93,7 +93,7 @@ public sealed class EgrPage : TestPageBase
     }
     async System.Threading.Tasks.Task VentNormalAsync()
     {
-        await PageBase.S.StopControlAsync(VentKey, Mode4.Frame("F4 64 04 00 00 00 00 01 00 00 00 00 00 00 00 00 00 00"), Aldl.ReturnToNormal(244));
+        await PageBase.S.StopControlAsync(VentKey, Mode4.Frame("F4 64 04 02 00 00 00 00 00 00 00 00 00 00 00 00 00 00"), Aldl.ReturnToNormal(244));
         ResetUi(); PageBase.S.SetStatus(L.T("EGR szellőztetés visszaállítva normálra."), StatusKind.Info);
     }
     /// <summary>

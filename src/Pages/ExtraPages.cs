@@ -71,12 +71,9 @@ public sealed class TdcPage : TestPageBase
     private async Task LearnOffAsync(bool auto)
     {
         _tick.Stop(); _bar.Value = 0; _timer.Text = "";
-        // An auto stop sends only return-to-normal; a manual stop sends the idle release frame
-        // first, then return-to-normal to the PCM.
-        if (auto)
-            await S.StopControlAsync(LearnKey, [Aldl.ReturnToNormal(Aldl.Pcm)]);
-        else
-            await S.StopControlAsync(LearnKey, [Mode4.Frame(Mode4.IdleRelease), Aldl.ReturnToNormal(Aldl.Pcm)]);
+        // An auto stop and a manual stop alike send the idle release frame first, then
+        // return-to-normal to the PCM.
+        await S.StopControlAsync(LearnKey, [Mode4.Frame(Mode4.IdleRelease), Aldl.ReturnToNormal(Aldl.Pcm)]);
         ResetUi();
         S.SetStatus(L.T("TDC tanítás – KI"), StatusKind.Info);
     }

@@ -144,6 +144,9 @@ public sealed class MemoryDumpPage : PageBase
             _start.Content = L.T("Kiolvasás indítása");
             _start.Style = (Style)FindResource("Btn.Primary");
         }
+        // Reports are posted to the UI thread; yielding lets those still queued run before the
+        // final update, so none of them overwrites it.
+        await Task.Yield();
         // A partial image is never kept, and Save stays disabled after a failed or cancelled read.
         if (done)
         {
@@ -195,7 +198,8 @@ public sealed class MemoryDumpPage : PageBase
             FileName = $"PCM_{DateTime.Now:yyyyMMdd_HHmm}.bin"
         };
         if (dialog.ShowDialog() != true) return;
-        File.WriteAllBytes(dialog.FileName, _image);
+        try { File.WriteAllBytes(dialog.FileName, _image); }
+        catch (Exception e) { S.SetStatus(e.Message, StatusKind.Bad); return; }
         S.SetStatus("Mentve: " + Path.GetFileName(dialog.FileName), StatusKind.Good);
     }
 }
