@@ -26,7 +26,7 @@ public sealed class TdcPage : TestPageBase
         // bar moves.
         _tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         _learnOn = Btn(L.T("TDC tanítás BE"), "Btn.Primary", LearnOnAsync, 140);
-        _learnOff = Btn(L.T("TDC tanítás KI"), "Btn", () => LearnOffAsync(false), 140);
+        _learnOff = Btn(L.T("TDC tanítás KI"), "Btn", LearnOffAsync, 140);
         _setOn = Btn(L.T("Időzítés rögzítése BE"), "Btn.Primary", SetOnAsync, 170);
         _setOff = Btn(L.T("Időzítés rögzítése KI"), "Btn", SetOffAsync, 170);
         Enable(_learnOff, false); Enable(_setOff, false);
@@ -40,7 +40,7 @@ public sealed class TdcPage : TestPageBase
             _timer.Text = L.F($"A tanítás {Math.Max(0, 30 - e):0} mp múlva automatikusan leáll");
             // LearnOffAsync stops the timer before its first await, so ticks that follow cannot
             // start a second stop.
-            if (e >= 30) await LearnOffAsync(true);
+            if (e >= 30) await LearnOffAsync();
         };
 
         Compose(
@@ -68,7 +68,7 @@ public sealed class TdcPage : TestPageBase
         S.SetStatus(L.T("TDC tanítás – BE"), StatusKind.Warn);
     }
 
-    private async Task LearnOffAsync(bool auto)
+    private async Task LearnOffAsync()
     {
         _tick.Stop(); _bar.Value = 0; _timer.Text = "";
         // An auto stop and a manual stop alike send the idle release frame first, then
