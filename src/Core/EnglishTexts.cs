@@ -303,7 +303,7 @@ internal static class EnglishTexts
         ["Napló"] = "Log",
         ["Alapjárat beállítása"] = "Set idle",
         ["Tiltás"] = "Disable",
-        // Pages/ActuatorsPage3.cs
+        // Pages/ActuatorPages.cs
         ["Kitöltés beállítása"] = "Set duty cycle",
         ["Normál üzem"] = "Normal operation",
         ["Szellőztetés BE"] = "Vent ON",
