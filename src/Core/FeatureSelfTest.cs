@@ -10,7 +10,7 @@ public static class FeatureSelfTest
         // Meleg alapjárat: 675 1/min, álló autó, gáz elengedve, hűtővíz 86 °C (Coolant1 tábla).
         var d = new byte[60];
         d[38] = 36; d[1] = 16; d[35] = 1;
-        var fresh = new FrameSet { [StreamId.PcmMain] = Aldl.Build(0xF4, 0x01, d) };
+        var fresh = new FrameSet { [StreamId.PcmMain] = Aldl.Build(Aldl.Pcm, 0x01, d) };
         var none = new FrameSet(); // nincs friss adatfolyam
         var opt = new ReferenceOptions();
 
