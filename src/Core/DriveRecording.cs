@@ -67,11 +67,11 @@ public sealed class DriveRecording : IDisposable
     public void Event(string kind, string note) => WriteSafe(() => _events.WriteLine(JsonSerializer.Serialize(new { Time = DateTimeOffset.UtcNow, Elapsed = _clock.Elapsed.TotalSeconds, Stage, Kind = kind, Note = note })));
     public void Frame(StreamId stream, FrameSet frames) => WriteSafe(() =>
     {
-        List<string> f = [DateTimeOffset.UtcNow.ToString("O"), Ld(_clock.Elapsed.TotalSeconds), Stage, stream.ToString()];
-        foreach (var x in new[] { StreamId.PcmMain, StreamId.PcmAux, StreamId.Tcm, StreamId.Dtc }) f.Add(Ld(frames.AgeSeconds(x)));
+        List<string> f = [DateTimeOffset.UtcNow.ToString("O"), FormatCell(_clock.Elapsed.TotalSeconds), Stage, stream.ToString()];
+        foreach (var x in new[] { StreamId.PcmMain, StreamId.PcmAux, StreamId.Tcm, StreamId.Dtc }) f.Add(FormatCell(frames.AgeSeconds(x)));
         // A PID whose stream is stale gets a blank cell, which is the "blank means unavailable"
         // rule in metadata.json.
-        foreach (var p in Pids.All) f.Add(frames.IsFresh(p.Stream) ? Ld(p.Compute(frames, true)) : "");
+        foreach (var p in Pids.All) f.Add(frames.IsFresh(p.Stream) ? FormatCell(p.Compute(frames, true)) : "");
         foreach (var x in new[] { StreamId.PcmMain, StreamId.PcmAux, StreamId.Tcm, StreamId.Dtc }) f.Add(frames[x] is { } b ? Aldl.Hex(b) : "");
         _csv.WriteLine(string.Join(';', f));
         Rows++;
@@ -80,7 +80,7 @@ public sealed class DriveRecording : IDisposable
     /// Invariant culture keeps a decimal point on any locale, and at most six decimals are written:
     /// 12.3456789 becomes "12.345679". Null becomes an empty cell.
     /// </summary>
-    internal static string Ld(double? value) => value?.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) ?? "";
+    internal static string FormatCell(double? value) => value?.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) ?? "";
     /// <summary>
     /// The finish event must be written before Dispose, because events after closing are dropped.
     /// </summary>

@@ -56,16 +56,16 @@ public sealed class PidDef
     {
         if (v is null) return "–";
         // A felület kultúrája szerinti formázás.
-        var invariant = L.Culture;
+        var culture = L.Culture;
         // Decimals applies only to the default format. Ratio 14.7 gives "14.70 : 1". Duration
         // 3725.4 s is rounded to 3725 and shows as "01:02:05". "hh" shows only the hours within a
         // day, so 90000 s shows as "01:00:00".
         return Format switch
         {
-            PidFormat.Ratio    => v.Value.ToString("0.00", invariant) + " : 1",
+            PidFormat.Ratio    => v.Value.ToString("0.00", culture) + " : 1",
             PidFormat.Duration => TimeSpan.FromSeconds(Math.Round(v.Value))
-                                          .ToString(@"hh\:mm\:ss", invariant),
-            _                  => v.Value.ToString($"F{Decimals}", invariant)
+                                          .ToString(@"hh\:mm\:ss", culture),
+            _                  => v.Value.ToString($"F{Decimals}", culture)
         };
     }
 }

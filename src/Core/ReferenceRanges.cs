@@ -25,20 +25,17 @@ public static class ReferenceRanges
         // example, desired 10 with tolerance 3 gives 7..13, and desired 2 gives 0..5.
         if (id == "1-48" && Value("1-38", frames) > 400 && AvailableFresh("1-47", frames) && Value("1-47", frames) is double desiredTiming)
         {
-            double desired = desiredTiming;
-            band = new(Math.Max(0, desired - options.TimingTolerance), desired + options.TimingTolerance,
+            band = new(Math.Max(0, desiredTiming - options.TimingTolerance), desiredTiming + options.TimingTolerance,
                 L.Choose("Kívánt időzítés körüli követési sáv (állítható)", "Tracking band around desired timing (adjustable)"), false);
         }
         if (id == "1-31" && AvailableFresh("1-17", frames) && Value("1-17", frames) is double desiredEgr)
         {
-            double desired = desiredEgr;
-            band = new(Math.Max(0, desired - options.EgrTolerance), desired + options.EgrTolerance,
+            band = new(Math.Max(0, desiredEgr - options.EgrTolerance), desiredEgr + options.EgrTolerance,
                 L.Choose("Kívánt EGR-nyomás körüli követési sáv (állítható)", "Tracking band around desired EGR pressure (adjustable)"), false);
         }
         if (id == "3-18" && AvailableFresh("3-17", frames) && Value("3-17", frames) is double desiredCurrent)
         {
-            double desired = desiredCurrent;
-            band = new(Math.Max(0, desired - options.CurrentTolerance), desired + options.CurrentTolerance,
+            band = new(Math.Max(0, desiredCurrent - options.CurrentTolerance), desiredCurrent + options.CurrentTolerance,
                 L.Choose("PCS referenciaáram körüli követési sáv (állítható)", "Tracking band around PCS reference current (adjustable)"), false);
         }
         if ((id == "1-2" || id == "3-21") && AvailableFresh("1-38", frames) && Value("1-38", frames) > 400)
@@ -65,7 +62,7 @@ public static class ReferenceRanges
         // Bands are built in metric units. The finiteness and ordering check runs before
         // conversion, and conversion preserves order.
         return band is { } b && double.IsFinite(b.Low) && double.IsFinite(b.High) && b.High > b.Low
-            ? b with { Low = A(b.Low, id, metric), High = A(b.High, id, metric) } : null;
+            ? b with { Low = ToDisplayUnit(b.Low, id, metric), High = ToDisplayUnit(b.High, id, metric) } : null;
     }
     static double? Value(string pid, FrameSet frames) => Pids.ById[pid].Compute(frames, true);
     static bool AvailableFresh(string pid, FrameSet frames) => frames.IsFresh(Pids.ById[pid].Stream);
@@ -73,5 +70,5 @@ public static class ReferenceRanges
     /// The conversion is chosen by the reading's metric unit: °C to °F (80 becomes 176) and kPa to
     /// psi. Any other unit passes through unchanged.
     /// </summary>
-    static double A(double value, string id, bool metric) => metric ? value : Pids.ById[id].UnitMetric switch { "°C" => value*1.8+32, "kPa" => value*0.14504, _ => value };
+    static double ToDisplayUnit(double value, string id, bool metric) => metric ? value : Pids.ById[id].UnitMetric switch { "°C" => value*1.8+32, "kPa" => value*0.14504, _ => value };
 }

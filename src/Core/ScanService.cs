@@ -18,7 +18,7 @@ public sealed class ScanService : IDisposable
     /// matches the array it indexes.
     /// </summary>
     private volatile StreamId[] _wanted = [];
-    private int _rr, _failStreak, _rateCount;
+    private int _roundRobin, _failStreak, _rateCount;
     private readonly Stopwatch _rateWatch = Stopwatch.StartNew();
     public ScanService()
     {
@@ -104,7 +104,7 @@ public sealed class ScanService : IDisposable
                     // burst of catch-up frames.
                     if (due.Value is { } ka) { foreach (var f in ka.Frames) _bus.Send(f); ka.Due = DateTime.UtcNow + ka.Interval; continue; }
                     var w = _wanted;
-                    if (w.Length > 0) { Poll(w[_rr++ % w.Length]); continue; }
+                    if (w.Length > 0) { Poll(w[_roundRobin++ % w.Length]); continue; }
                 }
                 // Idle path: with no bus or no wanted streams, this waits up to 40 ms for a job
                 // instead of spinning.

@@ -140,7 +140,7 @@ public sealed class SimulatedPcm : IAldlPort
         }
         byte device = req[0], mode = req[2];
         // Only devices 244 and 245 answer; any other address gets silence.
-        if (device != 244 && device != 245)
+        if (device != Aldl.Pcm && device != Aldl.Tcm)
         {
             return null;
         }
@@ -151,7 +151,7 @@ public sealed class SimulatedPcm : IAldlPort
         {
             // Mode 0 drops that device's override cells and acknowledges with an empty frame.
             case 0:
-                if (device == 244)
+                if (device == Aldl.Pcm)
                 {
                     _ovPcm = null;
                 }
@@ -163,10 +163,10 @@ public sealed class SimulatedPcm : IAldlPort
             case 1:
                 return req[3] switch
                 {
-                    0 when device == 244 => DtcFrame(),
-                    0 when device == 245 => TcmFrame(),
-                    1 when device == 244 => MainFrame(),
-                    2 when device == 244 => AuxFrame(),
+                    0 when device == Aldl.Pcm => DtcFrame(),
+                    0 when device == Aldl.Tcm => TcmFrame(),
+                    1 when device == Aldl.Pcm => MainFrame(),
+                    2 when device == Aldl.Pcm => AuxFrame(),
                     _ => null,
                 };
             case 2:
@@ -179,7 +179,7 @@ public sealed class SimulatedPcm : IAldlPort
                 var cells = req.Skip(3).Take(req.Length - 4).ToArray();
                 // All-zero cells clear the override instead of storing it.
                 bool armed = cells.Any(b => b != 0);
-                if (device == 244)
+                if (device == Aldl.Pcm)
                 {
                     _ovPcm = armed ? cells : null;
                     _ovPcmAt = Now;
@@ -269,8 +269,8 @@ public sealed class SimulatedPcm : IAldlPort
         double target = stopped ? 0 : selectedRpm + _pedal * 3000;
         if ((Ov(6) & 8) != 0)
         {
-            byte gm = Ov(9);
-            if (gm is >= 1 and <= 8)
+            byte cylinder = Ov(9);
+            if (cylinder is >= 1 and <= 8)
             {
                 target -= 35; // injection cut
             }
@@ -412,7 +412,7 @@ public sealed class SimulatedPcm : IAldlPort
         W(d, 55, (verifyInvalid ? 0.35 + Noise(0.05) : 0.62) / 0.088);
         // Run time in tenths of a second, e.g. 60 s → 600.
         W(d, 57, _runTime * 10);
-        return Frame(244, d);
+        return Frame(Aldl.Pcm, d);
     }
 
     private byte[] AuxFrame()
@@ -425,24 +425,24 @@ public sealed class SimulatedPcm : IAldlPort
         d[15] = B(running ? (6 + _pedal * 60) / 0.375 : 0);
         d[16] = B(running ? 76.8 * 0.367 : 0);
         d[24] = (byte)(_gear == 4 && _pedal < 0.5 ? 0b10101 : 0b10000);
-        return Frame(244, d);
+        return Frame(Aldl.Pcm, d);
     }
 
     private byte[] TcmFrame()
     {
         var d = new byte[60];
-        var gear = new[] { 2.48, 1.48, 1.00, 0.75 };
-        int gi = _gear;
+        var ratios = new[] { 2.48, 1.48, 1.00, 0.75 };
+        int gear = _gear;
         // A TCM override with cell 2 low bits set forces the reported gear.
         if (_ovTcm != null && (_ovTcm[2] & 0x03) != 0)
         {
-            // Cell 3 low bits map 1→1st, 0→2nd, 2→3rd, 3→4th, which keeps gi within 1–4 for the
+            // Cell 3 low bits map 1→1st, 0→2nd, 2→3rd, 3→4th, which keeps gear within 1–4 for the
             // ratio lookup.
-            gi = (_ovTcm[3] & 0x03) switch { 1 => 1, 0 => 2, 2 => 3, _ => 4 };
+            gear = (_ovTcm[3] & 0x03) switch { 1 => 1, 0 => 2, 2 => 3, _ => 4 };
         }
         double turbineRpm = _speedMph * 26.5;
-        double outputRpm = turbineRpm * gear[gi - 1];
-        bool lockup = (gi == 4 && _pedal < 0.5) || (_ovTcm != null && (_ovTcm[4] & 0b10) != 0 && _ovTcm[5] > 50);
+        double outputRpm = turbineRpm * ratios[gear - 1];
+        bool lockup = (gear == 4 && _pedal < 0.5) || (_ovTcm != null && (_ovTcm[4] & 0b10) != 0 && _ovTcm[5] > 50);
         double slip = _rpm - outputRpm;
         if (lockup)
         {
@@ -456,28 +456,28 @@ public sealed class SimulatedPcm : IAldlPort
         d[19] = B((30 + line * 50) * 2.56);
         d[21] = B((_rpm > 300 ? 13.9 : 12.4) * 10 + Noise(1));
         W(d, 23, (lockup ? 96 : 0) * 655.36);
-        W(d, 25, (gear[gi - 1] + Noise(0.005)) * 16384);
-        d[26] = (byte)(gi - 1);
+        W(d, 25, (ratios[gear - 1] + Noise(0.005)) * 16384);
+        d[26] = (byte)(gear - 1);
         d[29] = B(2.4);
         d[30] = B(3.6);
         W(d, 32, slip * 8);
         d[33] = B(19.2);
         d[34] = B(24.8);
         W(d, 39, 3889);
-        d[40] = B(gi <= 2 ? 76.8 : 0);
+        d[40] = B(gear <= 2 ? 76.8 : 0);
         // °C → °F, then +40 and /1.35, e.g. 82 °C → 179.6 °F → 219.6 / 1.35 ≈ 163.
         d[44] = B(((_transC * 1.8 + 32) + 40) / 1.35);
         W(d, 51, outputRpm * 8);
         W(d, 53, outputRpm * 8);
         W(d, 58, turbineRpm * 8);
-        return Frame(245, d);
+        return Frame(Aldl.Tcm, d);
     }
 
     private byte[] DtcFrame()
     {
         // Dtcs.Encode fills the payload after the frame is built, so the checksum has to be
         // recomputed afterwards.
-        var f = Frame(244, new byte[24]);
+        var f = Frame(Aldl.Pcm, new byte[24]);
         Dtcs.Encode(f, _codes);
         f[^1] = Aldl.Checksum(f.AsSpan(0, f.Length - 1));
         return f;
@@ -505,6 +505,6 @@ public sealed class SimulatedPcm : IAldlPort
         {
             "6.5L TD SYMEREXScan demo ROM 1995 "u8.ToArray().CopyTo(data, 0);
         }
-        return Aldl.Build(244, 2, data);
+        return Aldl.Build(Aldl.Pcm, 2, data);
     }
 }
