@@ -100,9 +100,9 @@ public static class Pids
         new() { Id = "1-50", Stream = P, Group = PidGroup.Injection, Name = L.T("Szivattyú tényleges időzítése"), Short = L.T("Szivattyú időz."), UnitMetric = "°", Decimals = 2, Min = -10, Max = 20, Compute = (f, m) => Mul(f.SW(P, 50), 22.0 / 250) },
         new() { Id = "1-55", Stream = P, Group = PidGroup.Injection, Name = L.T("TDC eltolás"), UnitMetric = "°", Decimals = 2, Min = -5, Max = 5, Compute = (f, m) => Mul(f.SW(P, 55), 22.0 / 250) },
         new() { Id = "1-53", Stream = P, Group = PidGroup.Injection, Name = L.T("Befecskendezési impulzusszélesség"), Short = L.T("Impulzusszél."), UnitMetric = "ms", Decimals = 2, Max = 20, Compute = (f, m) => Mul(f.W(P, 53), 0.005) },
-        new() { Id = "1-46", Stream = P, Group = PidGroup.Injection, Name = L.T("Szivattyú kalibráció"), UnitMetric = "", Format = PidFormat.Raw, Max = 255, Compute = (f, m) => f.B(P, 46) is { } raw ? (double)raw : null },
-        new() { Id = "1-22", Stream = P, Group = PidGroup.Injection, Name = L.T("Bütyökjel-kimaradás"), UnitMetric = "db", Max = 255, Compute = (f, m) => f.B(P, 22) is { } raw ? (double)raw : null },
-        new() { Id = "1-7", Stream = P, Group = PidGroup.Injection, Name = L.T("Főtengelyjel-kimaradás"), UnitMetric = "db", Max = 255, Compute = (f, m) => f.B(P, 7) is { } raw ? (double)raw : null },
+        new() { Id = "1-46", Stream = P, Group = PidGroup.Injection, Name = L.T("Szivattyú kalibráció"), UnitMetric = "", Format = PidFormat.Raw, Max = 255, Compute = (f, m) => f.B(P, 46) is { } raw ? raw : null },
+        new() { Id = "1-22", Stream = P, Group = PidGroup.Injection, Name = L.T("Bütyökjel-kimaradás"), UnitMetric = "db", Max = 255, Compute = (f, m) => f.B(P, 22) is { } raw ? raw : null },
+        new() { Id = "1-7", Stream = P, Group = PidGroup.Injection, Name = L.T("Főtengelyjel-kimaradás"), UnitMetric = "db", Max = 255, Compute = (f, m) => f.B(P, 7) is { } raw ? raw : null },
 
         new() { Id = "3-26", Stream = T, Group = PidGroup.Transmission, Name = L.T("Aktuális fokozat"), Short = L.T("Fokozat"), UnitMetric = "", Min = 1, Max = 4, Compute = (f, m) => f.B(T, 26) is { } raw ? raw + 1 : null },
         new() { Id = "3-44", Stream = T, Group = PidGroup.Transmission, Name = L.T("Váltóolaj-hőmérséklet"), Short = L.T("Váltóolaj"), UnitMetric = "°C", UnitImperial = "°F", Decimals = 1, Min = -40, Max = 150, MinImperial = -40, MaxImperial = 300,
