@@ -151,7 +151,6 @@ namespace BelbeVio
             // are active.
             if (_switching) return;
             _switching = true;
-            NavEntry? target = entry;
             try
             {
                 // The outgoing page is always told it is hidden before the next one is shown.
@@ -173,7 +172,7 @@ namespace BelbeVio
             // A selection made while a switch was awaiting was ignored by the guard above. This
             // re-runs the handler once the switch ends so the shown page ends up matching the last
             // selected item.
-            if (Nav.SelectedItem is ListBoxItem current && current.Tag is NavEntry latest && latest.Key != target.Key)
+            if (Nav.SelectedItem is ListBoxItem current && current.Tag is NavEntry latest && latest.Key != entry.Key)
                 Nav_SelectionChanged(sender, e);
         }
 
@@ -233,8 +232,8 @@ namespace BelbeVio
                 // on its own.
                 check("KOEO cannot pass with running engine", S.Drive.Index == 0);
                 // End-to-end lock check through a real output control:
-                connected = await S.StartControlAsync("audit", Mode4.Frame("F4 64 04 08 08 00 00 00 00 00 00 00 00 00 00 00 00 00"), restartAfter: true, monitorActive: true);
-                check("actuator request blocked while recording", !connected);
+                bool started = await S.StartControlAsync("audit", Mode4.Frame(Mode4.MilOn), restartAfter: true, monitorActive: true);
+                check("actuator request blocked while recording", !started);
                 Navigate("dump"); await Task.Delay(150);
                 bool dumpClicked = ClickButton(L.T("Kiolvasás indítása"));
                 await Task.Delay(100);

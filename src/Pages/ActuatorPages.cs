@@ -65,7 +65,7 @@ public sealed class EgrPage : TestPageBase
         if (!RequireConnection()) return;
         // The "##" byte is filled with the code for the chosen duty as two uppercase hex digits.
         // For example, a code of 26 becomes "1A".
-        var req = Mode4.Frame("F4 64 04 00 00 00 00 01 ## 00 00 00 00 00 00 00 00 00",
+        var req = Mode4.Frame(Mode4.EgrDuty,
             Mode4.EgrCode((int)_duty.Value).ToString("X2"));
         if (!await PageBase.S.StartControlAsync(DutyKey, req, restartAfter: true, monitorActive: true)) return;
         // While duty control runs, the vent card is disabled, so the two EGR controls are never
@@ -75,7 +75,7 @@ public sealed class EgrPage : TestPageBase
     }
     async System.Threading.Tasks.Task NormalAsync()
     {
-        await PageBase.S.StopControlAsync(DutyKey, Mode4.Frame("F4 64 04 00 00 00 00 01 00 00 00 00 00 00 00 00 00 00"), Aldl.ReturnToNormal(244));
+        await PageBase.S.StopControlAsync(DutyKey, Mode4.Frame(Mode4.EgrNormal), Aldl.ReturnToNormal(Aldl.Pcm));
         ResetUi(); PageBase.S.SetStatus(L.T("EGR kitöltés visszaállítva normálra."), StatusKind.Info);
     }
     async System.Threading.Tasks.Task VentAsync(bool on)
@@ -84,7 +84,7 @@ public sealed class EgrPage : TestPageBase
         // Any repeating vent command is stopped first, so the user can switch straight between on
         // and off without pressing Normal.
         PageBase.S.Scan.StopKeepAlive(VentKey);
-        var req = Mode4.Frame(on ? "F4 64 04 02 02 00 00 00 00 00 00 00 00 00 00 00 00 00" : "F4 64 04 02 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
+        var req = Mode4.Frame(on ? Mode4.EgrVentOn : Mode4.EgrVentOff);
         if (!await PageBase.S.StartControlAsync(VentKey, req, restartAfter: true, monitorActive: true)) return;
         // Only the opposite state's button stays enabled. The duty card is locked while venting is
         // controlled.
@@ -93,7 +93,7 @@ public sealed class EgrPage : TestPageBase
     }
     async System.Threading.Tasks.Task VentNormalAsync()
     {
-        await PageBase.S.StopControlAsync(VentKey, Mode4.Frame("F4 64 04 02 00 00 00 00 00 00 00 00 00 00 00 00 00 00"), Aldl.ReturnToNormal(244));
+        await PageBase.S.StopControlAsync(VentKey, Mode4.Frame(Mode4.EgrVentOff), Aldl.ReturnToNormal(Aldl.Pcm));
         ResetUi(); PageBase.S.SetStatus(L.T("EGR szellőztetés visszaállítva normálra."), StatusKind.Info);
     }
     /// <summary>
@@ -140,7 +140,7 @@ public sealed class WastegatePage : TestPageBase
     async System.Threading.Tasks.Task SetAsync()
     {
         if (!RequireConnection()) return;
-        var req = Mode4.Frame("F4 64 04 00 00 00 00 08 ## 00 00 00 00 00 00 00 00 00",
+        var req = Mode4.Frame(Mode4.WastegateDuty,
             Mode4.WastegateCode((int)_duty.Value).ToString("X2"));
         if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         Enable(_set, false); _duty.IsEnabled = false; Enable(_normal, true);
@@ -148,7 +148,7 @@ public sealed class WastegatePage : TestPageBase
     }
     async System.Threading.Tasks.Task NormalAsync()
     {
-        await PageBase.S.StopControlAsync(Key, Mode4.Frame("F4 64 04 00 00 00 00 08 00 00 00 00 00 00 00 00 00 00"), Aldl.ReturnToNormal(244));
+        await PageBase.S.StopControlAsync(Key, Mode4.Frame(Mode4.WastegateNormal), Aldl.ReturnToNormal(Aldl.Pcm));
         ResetUi(); PageBase.S.SetStatus(L.T("Wastegate visszaállítva normálra."), StatusKind.Info);
     }
     protected override void ResetUi() { Enable(_set, true); _duty.IsEnabled = true; Enable(_normal, false); }
@@ -211,7 +211,7 @@ public sealed class GlowPage : TestPageBase
                 rpm == null ? L.T("Várd meg, amíg megérkezik az első adat a PCM-től.") : L.T("Az izzítórelé teszt előtt állítsd le a motort (gyújtás maradjon BE)."));
             return;
         }
-        var req = Mode4.Frame("F4 64 04 01 01 00 00 00 00 00 00 00 00 00 00 00 00 00");
+        var req = Mode4.Frame(Mode4.GlowOn);
         if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         // The start time is taken only after the command was accepted, so the countdown measures
         // real on-time.
@@ -251,11 +251,11 @@ public sealed class GlowPage : TestPageBase
         // Auto-off sends only the release frame. A manual stop also sends the all-zero frame after
         // it.
         if (autoOff)
-            await PageBase.S.StopControlAsync(Key, Mode4.Frame("F4 64 04 01 00 00 00 00 00 00 00 00 00 00 00 00 00 00"));
+            await PageBase.S.StopControlAsync(Key, Mode4.Frame(Mode4.GlowOff));
         else
             await PageBase.S.StopControlAsync(Key,
-                Mode4.Frame("F4 64 04 01 00 00 00 00 00 00 00 00 00 00 00 00 00 00"),
-                Mode4.Frame("F4 64 04 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00"));
+                Mode4.Frame(Mode4.GlowOff),
+                Mode4.Frame(Mode4.Release));
         PageBase.S.SetStatus(L.T("Izzítórelé – KI"), StatusKind.Info);
     }
     protected override void ResetUi()
@@ -292,7 +292,7 @@ public sealed class ShutoffPage : TestPageBase
         // This command stops a running engine, so it needs explicit confirmation every time.
         if (!Dialog.Confirm(L.T("Leállító szelep teszt"), L.T("Járó motornál a motor azonnal leáll. Biztosan folytatod?"),
             L.T("Teszt indítása"))) return;
-        var req = Mode4.Frame("F4 64 04 04 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
+        var req = Mode4.Frame(Mode4.ShutoffSolenoid);
         if (!await PageBase.S.StartControlAsync(Key, req, restartAfter: true, monitorActive: true)) return;
         Enable(_on, false); Enable(_off, true);
         PageBase.S.SetStatus(L.T("Motorleállító szelep – teszt AKTÍV"), StatusKind.Warn);
@@ -301,7 +301,7 @@ public sealed class ShutoffPage : TestPageBase
     {
         // Unlike the other pages, the stop sends only the return-to-normal request and no release
         // frame.
-        await PageBase.S.StopControlAsync(Key, Aldl.ReturnToNormal(244));
+        await PageBase.S.StopControlAsync(Key, Aldl.ReturnToNormal(Aldl.Pcm));
         ResetUi(); PageBase.S.SetStatus(L.T("Motorleállító szelep – normál üzem"), StatusKind.Info);
     }
     protected override void ResetUi() { Enable(_on, true); Enable(_off, false); }
@@ -317,9 +317,9 @@ public sealed class LampsPage : TestPageBase
     public LampsPage()
     {
         var mil = Lamp("mil", L.T("Motorhiba-jelző (MIL / Check Engine)"), L.T("A műszerfalon a „Check Engine” / „Service Engine Soon” lámpa."),
-            "F4 64 04 08 08 00 00 00 00 00 00 00 00 00 00 00 00 00", "F4 64 04 08 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
+            Mode4.MilOn, Mode4.MilOff);
         var sts = Lamp("sts", L.T("„Service Throttle Soon” lámpa"), L.T("Az elektronikus gázpedál hibáját jelző lámpa."),
-            "F4 64 04 10 10 00 00 00 00 00 00 00 00 00 00 00 00 00", "F4 64 04 10 00 00 00 00 00 00 00 00 00 00 00 00 00 00");
+            Mode4.StsOn, Mode4.StsOff);
         Compose(
             new[] { Callout(L.T("Kapcsold be a lámpát, és ellenőrizd a műszerfalon, hogy kigyullad-e. Egyszerre egy lámpa vezérelhető."), "Callout.Info", "\uE946") },
             new[] { mil, sts },
@@ -347,7 +347,7 @@ public sealed class LampsPage : TestPageBase
         }, minWidth: 120);
         off = Btn(L.T("Kikapcsolás"), "Btn", async () =>
         {
-            await PageBase.S.StopControlAsync(key, Mode4.Frame(offTpl), Aldl.ReturnToNormal(244));
+            await PageBase.S.StopControlAsync(key, Mode4.Frame(offTpl), Aldl.ReturnToNormal(Aldl.Pcm));
             // Resetting all lamps is correct here because at most one can be on.
             ResetUi(); PageBase.S.SetStatus(title + " – KI", StatusKind.Info);
         }, minWidth: 120);

@@ -69,7 +69,7 @@ public sealed class MemoryDumpPage : PageBase
     public override async Task OnHiddenAsync()
     {
         _cts?.Cancel();
-        if (S.IsConnected) await S.SendAsync(new[] { Aldl.ReturnToNormal(0xF4) });
+        if (S.IsConnected) await S.SendAsync(new[] { Aldl.ReturnToNormal(Aldl.Pcm) });
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class MemoryDumpPage : PageBase
             _state.Text = "";
         }
         // Runs after success, cancel or error alike.
-        if (S.IsConnected) await S.SendAsync(new[] { Aldl.ReturnToNormal(0xF4) });
+        if (S.IsConnected) await S.SendAsync(new[] { Aldl.ReturnToNormal(Aldl.Pcm) });
     }
 
     /// <summary>

@@ -225,9 +225,9 @@ public sealed class IdlePage : TestPageBase
     {
         if (!RequireConnection()) return;
         // The same truncated integer shown in the label is what gets encoded.
-        int rpm = Mode4.RpmCode((int)_rpm.Value);
+        int code = Mode4.RpmCode((int)_rpm.Value);
         // The rpm code is written as two hex digits in place of "##".
-        byte[] cmd = Mode4.Frame("F4 64 04 00 00 00 00 00 00 01 ## 00 00 00 00 00 00 00", $"{rpm:X2}");
+        byte[] cmd = Mode4.Frame(Mode4.IdleRpm, $"{code:X2}");
         // The controls are locked only after the start succeeds. On failure, the Btn wrapper
         // re-enables the set button and the slider stays usable.
         if (!await S.StartControlAsync(Key, cmd, true, true, null))
@@ -240,8 +240,8 @@ public sealed class IdlePage : TestPageBase
 
     private async Task NormalAsync()
     {
-        await S.StopControlAsync(Key, Mode4.Frame("F4 64 04 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00"),
-            Aldl.ReturnToNormal(0xF4));
+        await S.StopControlAsync(Key, Mode4.Frame(Mode4.Release),
+            Aldl.ReturnToNormal(Aldl.Pcm));
         // The controls are unlocked whatever StopControlAsync reports.
         ResetUi();
         S.SetStatus(L.T("Alapjárat visszaállítva normálra."), StatusKind.Info);
@@ -277,14 +277,12 @@ public sealed class InjectorPage : TestPageBase
             var row = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
             foreach (var cyl in cyls)
             {
-                // The loop value is copied into a local captured by the click lambda.
-                int c = cyl;
-                var toggle = Btn(L.T("Tiltás"), "Btn", () => ToggleAsync(c));
+                var toggle = Btn(L.T("Tiltás"), "Btn", () => ToggleAsync(cyl));
                 toggle.Padding = new Thickness(8, 6, 8, 6);
 
                 var face = new StackPanel();
-                face.Children.Add(new TextBlock { Text = $"#{c}", FontFamily = (FontFamily)FindResource("F.Num"), FontSize = 26, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
-                face.Children.Add(new TextBlock { Text = L.F($"{c}. henger"), FontSize = 11.5, Foreground = (Brush)FindResource("B.Text3"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) });
+                face.Children.Add(new TextBlock { Text = $"#{cyl}", FontFamily = (FontFamily)FindResource("F.Num"), FontSize = 26, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+                face.Children.Add(new TextBlock { Text = L.F($"{cyl}. henger"), FontSize = 11.5, Foreground = (Brush)FindResource("B.Text3"), HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) });
                 face.Children.Add(toggle);
 
                 var tile = new Border
@@ -298,7 +296,7 @@ public sealed class InjectorPage : TestPageBase
                     Child = face,
                 };
                 row.Children.Add(tile);
-                _cyl[c] = (toggle, tile);
+                _cyl[cyl] = (toggle, tile);
             }
             banks.Children.Add(row);
         }
@@ -318,17 +316,17 @@ public sealed class InjectorPage : TestPageBase
         // enabled while a cut is active.
         if (_off == cyl)
         {
-            await S.StopControlAsync(Key, Mode4.Frame("F4 64 04 00 00 00 00 00 00 01 00 00 00 00 00 00 00 00"),
-                Aldl.ReturnToNormal(0xF4));
+            await S.StopControlAsync(Key, Mode4.Frame(Mode4.IdleRelease),
+                Aldl.ReturnToNormal(Aldl.Pcm));
             S.SetStatus(L.F($"#{cyl} befecskendezés visszakapcsolva."), StatusKind.Info);
             ResetUi();
             return;
         }
 
         // The cylinder number 1–8 fills the single "#" digit, so cylinder 3 becomes "03".
-        byte[] cmd = Mode4.Frame("F4 64 04 00 00 00 00 00 00 09 00 00 0# 00 00 00 00 00", $"{cyl}");
+        byte[] cmd = Mode4.Frame(Mode4.InjectorOff, $"{cyl}");
         // This is the same frame the restore path sends when stopping.
-        byte[] exit = Mode4.Frame("F4 64 04 00 00 00 00 00 00 01 00 00 00 00 00 00 00 00");
+        byte[] exit = Mode4.Frame(Mode4.IdleRelease);
         if (!await S.StartControlAsync(Key, cmd, true, false, exit))
             return;
 
