@@ -63,10 +63,10 @@ public sealed class DtcPage : PageBase
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
         DockPanel.SetDock(count, Dock.Right);
         head.Children.Add(count);
-        var title_panel = new StackPanel();
-        title_panel.Children.Add(new TextBlock { Text = title, Style = (Style)FindResource("T.H2") });
-        title_panel.Children.Add(new TextBlock { Text = sub, FontSize = 12, Foreground = (System.Windows.Media.Brush)FindResource("B.Text3"), Margin = new Thickness(0, 2, 0, 0) });
-        head.Children.Add(title_panel);
+        var titlePanel = new StackPanel();
+        titlePanel.Children.Add(new TextBlock { Text = title, Style = (Style)FindResource("T.H2") });
+        titlePanel.Children.Add(new TextBlock { Text = sub, FontSize = 12, Foreground = (System.Windows.Media.Brush)FindResource("B.Text3"), Margin = new Thickness(0, 2, 0, 0) });
+        head.Children.Add(titlePanel);
 
         var body = new StackPanel();
         body.Children.Add(head);

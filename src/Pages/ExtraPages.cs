@@ -7,7 +7,7 @@ using BelbeVio.State;
 
 namespace BelbeVio.Pages;
 
-/// <summary>TDC eltolás tanítás / időzítés rögzítés (ablak 8).</summary>
+/// <summary>TDC eltolás tanítás / időzítés rögzítés.</summary>
 public sealed class TdcPage : TestPageBase
 {
     private const string LearnKey = "tdclearn", SetKey = "tdcset";
@@ -106,7 +106,7 @@ public sealed class TdcPage : TestPageBase
     }
 }
 
-/// <summary>Váltószelepek (ablak 10, csak 4L80E).</summary>
+/// <summary>Váltószelepek (csak 4L80E).</summary>
 public sealed class TransPage : TestPageBase
 {
     private const string Key = "trans";

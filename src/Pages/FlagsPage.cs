@@ -17,7 +17,7 @@ public sealed class FlagsPage : PageBase
     /// Each flag keeps its own widgets so Refresh can update them without searching the visual
     /// tree.
     /// </summary>
-    readonly List<(FlagDef Def, Led L, TextBlock Out)> _items = new();
+    readonly List<(FlagDef Def, Led Led, TextBlock Out)> _items = new();
     readonly UniformGrid _grid = new() { Columns = 3 };
     readonly TextBlock _selector, _cruise;
 
